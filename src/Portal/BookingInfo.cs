@@ -1,0 +1,4 @@
+namespace NorriTo.Portal;
+
+/// <summary>What the booking page itself reports.</summary>
+public sealed record BookingInfo(bool IsReady, string ServiceId, bool HasOtpField, bool ScriptsMissing = false);

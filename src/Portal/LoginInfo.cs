@@ -1,0 +1,3 @@
+namespace NorriTo.Portal;
+
+public sealed record LoginInfo(bool IsLogin, bool Authenticated, bool IsReady);
