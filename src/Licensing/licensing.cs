@@ -78,19 +78,3 @@ public sealed class DpapiLicenseStore : ILicenseStore
         try { if (File.Exists(_path)) File.Delete(_path); } catch { }
     }
 }
-
-public sealed record TokenClaims(
-    string LicenseId,
-    string Plan,
-    DateTimeOffset? PassExpiresAt,
-    string Device,
-    DateTimeOffset IssuedAt,
-    DateTimeOffset ExpiresAt);
-
-public sealed record TokenVerification(TokenFailure Failure, TokenClaims? Claims)
-{
-    /// <summary>
-    /// Only Failure None is valid; Claims may be null on failure.
-    /// </summary>
-    public bool IsValid => Failure == TokenFailure.None;
-}

@@ -170,22 +170,3 @@ public static class AttachmentReferences
         return new ProfileDeletionPlan(delete, kept);
     }
 }
-
-/// <summary>
-/// What saving a files-editor result touches: the profile as it should be persisted,
-/// and the stored name of a file that may now be orphaned (null when nothing is
-/// orphaned). The caller persists the former, THEN disposes of the latter — a crash
-/// between the two steps can leak a file, but can never lose one a profile still uses.
-/// </summary>
-public sealed record ProfileMutation(FormProfile Updated, string OrphanedStoredName);
-
-/// <summary>
-/// A profile deletion, planned in full BEFORE anything is removed, so the confirmation
-/// dialog states exactly what will be destroyed rather than a vaguer figure.
-/// </summary>
-/// <param name="Delete">The attachments that would be destroyed.</param>
-/// <param name="KeptCount">
-/// How many files this profile references that survive because another profile still
-/// references them.
-/// </param>
-public sealed record ProfileDeletionPlan(IReadOnlyList<AttachmentRef> Delete, int KeptCount);

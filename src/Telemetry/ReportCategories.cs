@@ -2,6 +2,8 @@ namespace NorriTo.Telemetry;
 
 public static class ReportCategories
 {
+    public const string Refund = "refund";
+
     /// <summary>
     /// These are the only category keys offered for support reports.
     /// </summary>

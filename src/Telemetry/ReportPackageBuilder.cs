@@ -114,9 +114,9 @@ public static class ReportPackageBuilder
             Zip: zip,
             Sha256: Convert.ToHexString(SHA256.HashData(zip)).ToLowerInvariant(),
             Items: items,
-            MaskedTotal: total,
+            TotalMasked: total,
             Trimmed: trimmed,
-            Included: included);
+            Sections: included);
     }
 
     // ------------------------------------------------------------------ narrative
@@ -125,7 +125,7 @@ public static class ReportPackageBuilder
     {
         // Only refunds use the short form. Every other category gets the when, what and expected
         // layout.
-        if (draft.Category != ReportCategory.Refund)
+        if (draft.Category != ReportCategories.Refund)
             return BuildGenericStatement(draft);
 
         var statement = string.Join("\n",

@@ -2,6 +2,9 @@ namespace NorriTo.Telemetry;
 
 public static class ReportSections
 {
+    /// <summary>The narrative (relato.txt), always packed.</summary>
+    public const string Report = "report";
+
     public const string Logs = "logs";
 
     public const string System = "system";
@@ -15,8 +18,5 @@ public static class ReportSections
     /// <summary>
     /// Lists every section constant; a section added above must also be added here to be listed.
     /// </summary>
-    public static readonly IReadOnlyList<string> All = [Logs, System, Settings, Portal, Screenshot];
+    public static readonly IReadOnlyList<string> All = [Report, Logs, System, Settings, Portal, Screenshot];
 }
-
-/// <summary>Pre-filled refund request data. The email is nullable: with an expired pass the customer still asks for a refund typing it by hand.</summary>
-public sealed record RefundRequestInfo(string? Email, DateTimeOffset? PassExpiresAt, UsageSummary Usage);

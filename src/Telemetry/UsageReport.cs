@@ -3,16 +3,6 @@ namespace NorriTo.Telemetry;
 /// <summary>Una reserva en la petición de reembolso: <c>ref</c> + cuándo.</summary>
 public sealed record UsageBooking(string Ref, DateTimeOffset At);
 
-/// <summary>Objeto <c>refund.usage</c>: contadores de uso y la lista de reservas.
-/// Las dos fechas se pueden mandar a null.</summary>
-public sealed record UsageSummary(
-    int Sessions,
-    int Forms,
-    int Submits,
-    DateTimeOffset? FirstUseAt,
-    DateTimeOffset? LastUseAt,
-    IReadOnlyList<UsageBooking> Bookings);
-
 /// <summary>Objeto <c>refund</c>: el email del cliente y cuándo acabó el pase, si
 /// lo sabe, más el uso. <c>bookings</c> nunca se omite (array, aunque esté vacío)
 /// cuando la categoría es <c>refund</c>.</summary>
