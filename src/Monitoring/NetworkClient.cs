@@ -613,7 +613,7 @@ public sealed class NetworkClient : IAsyncDisposable
         {
             var endpoint = options.BaseUrl.TrimEnd('/')
                 + "/v1/poll?svc=" + Uri.EscapeDataString(options.ServiceId)
-                + "&cons=" + Uri.EscapeDataString(options.Consulate)
+                + "&cons=" + Uri.EscapeDataString(options.Consulate ?? "")
                 + "&run=" + Uri.EscapeDataString(runId)
                 + "&since=" + Uri.EscapeDataString(lastEpisode ?? "");
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
