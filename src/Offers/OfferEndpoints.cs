@@ -7,7 +7,10 @@ public static class OfferEndpoints
     public const string OverrideEnvironmentVariable = "NORRITO_OFFER_URL";
 
     /// <summary>
-    /// Always the production URL; OverrideEnvironmentVariable is not read here.
+    /// The value of OverrideEnvironmentVariable when it is set and not blank, else the production URL.
     /// </summary>
-    public static string Url => ProductionUrl;
+    public static string Url =>
+        Environment.GetEnvironmentVariable(OverrideEnvironmentVariable) is { } value && !string.IsNullOrWhiteSpace(value)
+            ? value.Trim()
+            : ProductionUrl;
 }
