@@ -13,6 +13,10 @@
 //   GET /v1/status                            {"ok":true,"peers":N}
 // A base URL ending in /nows stands for a deployment whose WebSocket gateway is down:
 // /nows/v1/ws answers 503 (try again later) and the other routes work as above.
+// It also stands in for the telemetry collectors: POST /events, /booking-data, /install-ping,
+// /install-forget and /reports each take a JSON body, print what arrived (route, size, item
+// count) and answer 200; /reports answers {"ok":true,"protocol":"GMT-XXXX-XXXX"} with a fresh code.
+// A body that is not JSON is refused with 400.
 // It prints one line for each connection, frame and request it takes.
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -72,7 +76,52 @@ public static class StandInServer
         });
 
         app.MapGet("/v1/status", () => Results.Text(Json(new { ok = true, peers = rooms.Connected }), "application/json"));
+
+        foreach (var route in new[] { "/events", "/booking-data", "/install-ping", "/install-forget", "/reports" })
+        {
+            app.MapPost(route, async (HttpContext context) =>
+            {
+                using var body = new MemoryStream();
+                await context.Request.Body.CopyToAsync(body);
+                if (ItemCount(body.ToArray()) is not { } items)
+                {
+                    log($"{route}: {body.Length} bytes, not JSON; refused");
+                    return Results.StatusCode(StatusCodes.Status400BadRequest);
+                }
+                log($"{route}: {body.Length} bytes, {items} item(s)");
+                return route == "/reports"
+                    ? Results.Text(Json(new { ok = true, protocol = NewProtocol() }), "application/json")
+                    : Results.Ok();
+            });
+        }
         return app;
+    }
+
+    /// <summary>How many items a collector body carries (its "events" or "items" list, else 1); null when it is not JSON.</summary>
+    private static int? ItemCount(byte[] body)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(body);
+            var root = doc.RootElement;
+            return root.ValueKind == JsonValueKind.Object
+                   && (root.TryGetProperty("events", out var list) || root.TryGetProperty("items", out list))
+                   && list.ValueKind == JsonValueKind.Array
+                ? list.GetArrayLength()
+                : 1;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>A report protocol: GMT-, four, a dash, four, without I, L, O, 0 or 1.</summary>
+    private static string NewProtocol()
+    {
+        const string alphabet = "ABCDEFGHJKMNPQRSTUVWXYZ23456789";
+        var code = System.Security.Cryptography.RandomNumberGenerator.GetItems<char>(alphabet, 8);
+        return $"GMT-{new string(code, 0, 4)}-{new string(code, 4, 4)}";
     }
 
     internal static string Json(object value) => JsonSerializer.Serialize(value);
