@@ -264,7 +264,7 @@ public sealed class FormProfileService
                 {
                     if (existingDoc.RootElement.TryGetProperty("hash", out var stored) && stored.GetString() == hash
                         // A stored snapshot without pageContext is written again once a context arrives.
-                        && (context == null || existingDoc.RootElement.TryGetProperty("pageContext", out _))) return;
+                        && (context == null || existingDoc.RootElement.TryGetProperty("pageContext", out var storedContext) && storedContext.ValueKind != JsonValueKind.Null)) return;
                 }
             var historyDir = Path.Combine(dir, "history");
             Directory.CreateDirectory(historyDir);
