@@ -29,9 +29,9 @@ public static class MonitorClassifier
         var host = s.Host.Trim().ToLowerInvariant();
         var path = "/" + s.Path.Trim().Trim('/');
 
-        // A booking form counts as a slot only on the exact portal host. Form-shaped fields on any
-        // other host fall through to the checks below.
-        if (s.HasBookingForm && host == PortalHost) return MonitorPageClass.Form;
+        // A booking form counts as a slot only on the exact portal host and with no challenge on the
+        // page. Form-shaped fields anywhere else fall through to the checks below.
+        if (s.HasBookingForm && !s.HasChallenge && host == PortalHost) return MonitorPageClass.Form;
         // A challenge host wins over login fields, unlike the content-based challenge test on the
         // next check.
         if (host.Contains("perfdrive", System.StringComparison.Ordinal)

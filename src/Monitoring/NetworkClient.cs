@@ -393,6 +393,9 @@ public sealed class NetworkClient : IAsyncDisposable
 
             var buffer = new byte[4096];
             var text = new StringBuilder();
+            // One decoder across fragments keeps a character split between two frames whole.
+            var utf8 = Encoding.UTF8.GetDecoder();
+            var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
             while (ws.State == WebSocketState.Open || ws.State == WebSocketState.CloseSent)
             {
                 var result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), connection.Token).ConfigureAwait(false);
@@ -415,7 +418,7 @@ public sealed class NetworkClient : IAsyncDisposable
                     continue;
                 }
 
-                text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                text.Append(chars, 0, utf8.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
                 if (!result.EndOfMessage)
                 {
                     // A message still unfinished past 4096 chars is dropped piecemeal: the buffer

@@ -19,6 +19,8 @@ public class ClassifyAndDecideTests
     [Theory]
     // A form only counts on the portal's own host.
     [InlineData("prenotami.esteri.it.evil.example", "/Services", true, false, false, true, MonitorPageClass.Other)]
+    // A challenge page with form-shaped fields is never a slot.
+    [InlineData("prenotami.esteri.it", "/Services/Booking/4996", true, false, true, true, MonitorPageClass.Challenge)]
     // A challenge host wins over login fields; challenge content does not.
     [InlineData("validate.perfdrive.com", "/", false, true, false, false, MonitorPageClass.Challenge)]
     [InlineData("challenges.cloudflare.com", "/x", false, false, false, false, MonitorPageClass.Challenge)]
