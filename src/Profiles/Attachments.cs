@@ -135,11 +135,10 @@ public static class AttachmentReferences
     {
         if (oldName is null) return null;
         var oldRef = new AttachmentRef(updated.ServiceId, oldName);
-        // Other profiles sharing the updated profile's ServiceId are excluded here. Any reference
-        // under that id comes from the updated profile alone, which is checked first.
+        // A reference can only match under the updated profile's ServiceId, so another profile of
+        // that service still using the name keeps the file.
         return References(updated).Contains(oldRef)
-               || others.Where(p => !string.Equals(p.ServiceId, updated.ServiceId, StringComparison.Ordinal))
-                   .SelectMany(References).Contains(oldRef)
+               || others.SelectMany(References).Contains(oldRef)
             ? null
             : oldName;
     }
@@ -151,10 +150,9 @@ public static class AttachmentReferences
     /// </summary>
     public static ProfileDeletionPlan PlanDeletion(FormProfile target, IEnumerable<FormProfile> allProfiles)
     {
-        // Profiles sharing the target's ServiceId are left out, including the target itself, so
-        // its own references never keep its files alive.
+        // The target itself is left out, so its own references never keep its files alive.
         var elsewhere = allProfiles
-            .Where(p => !string.Equals(p.ServiceId, target.ServiceId, StringComparison.Ordinal))
+            .Where(p => !ReferenceEquals(p, target))
             .SelectMany(References)
             .ToHashSet();
 

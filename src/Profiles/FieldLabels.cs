@@ -36,9 +36,10 @@ public static class FieldLabels
         try
         {
             using var doc = JsonDocument.Parse(json);
-            // A root that is valid JSON but lacks a "fields" array yields an empty dictionary,
-            // just like unparseable input.
-            if (!doc.RootElement.TryGetProperty("fields", out var fields)
+            // A root that is valid JSON but not an object, or lacks a "fields" array, yields an
+            // empty dictionary, just like unparseable input.
+            if (doc.RootElement.ValueKind != JsonValueKind.Object
+                || !doc.RootElement.TryGetProperty("fields", out var fields)
                 || fields.ValueKind != JsonValueKind.Array)
             {
                 return labels;
@@ -46,14 +47,15 @@ public static class FieldLabels
 
             foreach (var field in fields.EnumerateArray())
             {
+                if (field.ValueKind != JsonValueKind.Object) continue;
                 var key = field.TryGetProperty("key", out var k) && k.ValueKind == JsonValueKind.String
                     ? k.GetString()
                     : null;
                 var label = field.TryGetProperty("label", out var l) && l.ValueKind == JsonValueKind.String
                     ? l.GetString()
                     : null;
-                // Entries with a missing, non-string or blank key or label are skipped. On a
-                // duplicate key the later entry overwrites the earlier one.
+                // Entries that are not objects, or have a missing, non-string or blank key or label,
+                // are skipped. On a duplicate key the later entry overwrites the earlier one.
                 if (!string.IsNullOrWhiteSpace(key) && !string.IsNullOrWhiteSpace(label))
                 {
                     labels[key] = label.Trim();

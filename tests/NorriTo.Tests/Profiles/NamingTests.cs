@@ -54,7 +54,8 @@ public class NamingTests
         Assert.Null(FieldLabels.Readable(" * "));
         Assert.Equal("Data * di nascita", FieldLabels.Readable("Data * di nascita"));
         Assert.Empty(FieldLabels.ParseSnapshot("{broken"));
+        Assert.Empty(FieldLabels.ParseSnapshot("[1]"));
         Assert.Equal(new Dictionary<string, string> { ["a"] = "B" },
-            FieldLabels.ParseSnapshot("""{"fields":[{"key":"a","label":"A"},{"key":"a","label":" B "},{"key":"","label":"C"},{"key":"d"}]}"""));
+            FieldLabels.ParseSnapshot("""{"fields":[{"key":"a","label":"A"},7,null,{"key":"a","label":" B "},{"key":"","label":"C"},{"key":"d"}]}"""));
     }
 }

@@ -126,6 +126,12 @@ public class ProfileStoreTests
 
         Assert.Equal([new AttachmentRef("1", "x.pdf"), new AttachmentRef("1", "w.pdf")], plan.FilesToDelete);
         Assert.Equal(0, plan.SharedKept);
+        // Another profile of the same service still using a file keeps it.
+        var sibling = Profile("1", FileField("a", "attachment:w.pdf"));
+        var kept = AttachmentReferences.PlanDeletion(target, [target, sibling]);
+        Assert.Equal([new AttachmentRef("1", "x.pdf")], kept.FilesToDelete);
+        Assert.Equal(1, kept.SharedKept);
+        Assert.Null(AttachmentReferences.Remove(target, "f", [sibling], T0)!.FileToDelete);
         Assert.Equal(2, AttachmentReferences.Count([target])[new AttachmentRef("1", "x.pdf")]);
         Assert.Null(AttachmentReferences.Remove(target, "d", [], T0));
         Assert.Null(AttachmentReferences.Replace(target, "a", "../x.pdf", "x", [], T0));
