@@ -177,7 +177,7 @@ namespace NorriTo.Telemetry
             // An Unspecified-kind time is treated as local time when converted.
             var u = utc.ToUniversalTime();
             return new DateTime(u.Year, u.Month, u.Day, u.Hour, u.Minute, 0, DateTimeKind.Utc)
-                .ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+                .ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>

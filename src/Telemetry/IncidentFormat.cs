@@ -39,7 +39,10 @@ public static class IncidentFormat
     {
         try
         {
-            return JsonSerializer.Deserialize<Incident>(line, Options);
+            var incident = JsonSerializer.Deserialize<Incident>(line, Options);
+            // Another schema version, or a body past the declared limits, breaks the contract too.
+            return incident is { V: SchemaVersion, Status.Count: <= MaxStatusKeys, Err.Count: <= MaxErrors, Log.Count: <= MaxLogLines }
+                   && incident.Log.All(l => l?.Length <= MaxLogLineLength) ? incident : null;
         }
         catch (JsonException)
         {

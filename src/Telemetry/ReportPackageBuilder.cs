@@ -50,7 +50,7 @@ public static class ReportPackageBuilder
                                       int maxZipBytes = DefaultMaxZipBytes)
     {
         // Running count of masks across every entry, captured and updated by San. It becomes
-        // MaskedTotal, so it still includes masks from entries that trimming later drops.
+        // TotalMasked, so it still includes masks from entries that trimming later drops.
         var total = 0;
         var entries = new List<Entry>();
 
@@ -170,7 +170,7 @@ public static class ReportPackageBuilder
     /// appears in the text.
     /// </summary>
     internal static string Utc(DateTimeOffset? t) =>
-        t is { } value ? value.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss'Z'") : "-";
+        t is { } value ? value.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture) : "-";
 
     public static string Limit(string text, int max)
     {
@@ -196,7 +196,9 @@ public static class ReportPackageBuilder
         foreach (var log in entries.Where(e => e.Section == ReportSections.Logs && e.Text is not null)
                                    .OrderByDescending(e => e.Text!.Length).ToList())
         {
-            var lines = log.Text!.Split('\n');
+            // A marker left by an earlier trim is not a log line, or a log already cut to
+            // MinLogLines would be "shortened" to the same text on every call.
+            var lines = log.Text!.Split('\n')[(log.Truncated ? 1 : 0)..];
             if (lines.Length > MinLogLines)
             {
                 // Keeps the newest lines. With 1000 lines, 500 are kept. With 300 lines, 200 are

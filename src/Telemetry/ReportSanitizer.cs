@@ -140,11 +140,10 @@ public sealed class ReportSanitizer
         text = Apply(text, Cpf, _ => "[doc]");
         text = Apply(text, PassportLike, _ => "[doc]");
         text = Apply(text, LongNumber, _ => "[num]");
-        text = Apply(text, Phone, _ => "[num]");
-
-        // IPv4 runs last. LongNumber and Phone skip dotted or colon-preceded digit runs, so
-        // addresses reach this step intact.
+        // IPv4 runs before Phone, whose dotted form would otherwise take an address apart.
+        // LongNumber skips dotted runs, so addresses reach this step intact.
         text = Apply(text, Ipv4, MaskIpv4);
+        text = Apply(text, Phone, _ => "[num]");
 
         return new SanitizeResult(text, count);
     }

@@ -207,8 +207,9 @@ public sealed class ReportUploader
     private static void WriteRefund(Utf8JsonWriter j, RefundRequestInfo refund)
     {
         j.WriteStartObject("refund");
-        // Surrounding whitespace is dropped so the server receives the bare address.
-        j.WriteString("email", refund.Email.Trim());
+        // Surrounding whitespace is dropped so the server receives the bare address; an unknown
+        // email is written as null.
+        j.WriteString("email", refund.Email?.Trim());
         if (refund.PassExpiresAt is { } passExpiresAt) j.WriteString("passExpiresAt", Iso(passExpiresAt));
         else j.WriteNull("passExpiresAt");
         var usage = refund.Usage;
@@ -238,5 +239,5 @@ public sealed class ReportUploader
     /// <summary>
     /// Normalised to UTC with milliseconds: 10:00:00 at +02:00 becomes "…T08:00:00.000Z".
     /// </summary>
-    private static string Iso(DateTimeOffset t) => t.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+    private static string Iso(DateTimeOffset t) => t.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
 }

@@ -41,6 +41,7 @@ public class ReportTests
         Assert.Equal([ReportSections.Report, ReportSections.Logs], envelope.Sections);
         Assert.Equal("device-1", envelope.Device);
         Assert.Contains("\"refund\":{\"email\":\"ana@example.com\"", ReportUploader.ToJson(envelope));
+        Assert.Contains("\"refund\":{\"email\":null", ReportUploader.ToJson(envelope with { Refund = envelope.Refund! with { Email = null } }));
         Assert.Contains("Falhou às 10h, [email]", envelope.What);
         Assert.Contains(server.Log, line => line.StartsWith("/reports: ") && line.EndsWith(", 1 item(s)"));
     }
@@ -77,6 +78,13 @@ public class ReportTests
         Assert.Equal([ReportSections.Report, ReportSections.Logs], trimmed.Sections);
         Assert.Equal(full.TotalMasked, trimmed.TotalMasked);
         Assert.DoesNotContain(trimmed.Items, item => item.Name == "captura.png");
+
+        // A log still too big at MinLogLines lines gives way to dropping portal data, then the log.
+        var random = new Random(2);
+        var longLog = string.Join('\n', Enumerable.Range(0, 400).Select(_ => new string([.. Enumerable.Range(0, 40).Select(_ => (char)('a' + random.Next(26)))])));
+        var bigInputs = new ReportInputs("1.2.0", "Windows 11", "pt-BR", "complete",
+            [new ReportTextFile(ReportSections.Logs, "session.log", longLog), new ReportTextFile(ReportSections.Portal, "portal.json", "{}")], []);
+        Assert.Equal([ReportSections.Report], ReportPackageBuilder.Build(draft, bigInputs, Sanitizer, Now, maxZipBytes: 3_000).Sections);
     }
 
     [Fact]
