@@ -41,10 +41,10 @@ public sealed record HelpRun(string Text, bool Bold);
 public static class HelpText
 {
     /// <summary>
-    /// Only one- or two-digit step numbers count, so "100. x" becomes a paragraph. The number is
-    /// kept as written, not renumbered.
+    /// Only one- or two-digit (ASCII) step numbers count, so "100. x" becomes a paragraph. The
+    /// number is kept as written, not renumbered.
     /// </summary>
-    private static readonly Regex StepPrefix = new(@"^(\d{1,2})\.\s+(.*)$", RegexOptions.Compiled);
+    private static readonly Regex StepPrefix = new(@"^([0-9]{1,2})\.\s+(.*)$", RegexOptions.Compiled);
 
     private const string ShotPrefix = "@shot:";
 
