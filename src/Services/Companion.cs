@@ -6,7 +6,7 @@ using NorriTo.Storage;
 namespace NorriTo.Services;
 
 /// <summary>
-/// Files the form-capture bridge hands over (§16): the captured form, and the payload and
+/// Files the form-capture bridge hands over: the captured form, and the payload and
 /// every contact document attached to it — as received, encoding intact.
 /// </summary>
 public sealed record FileCaptureMessage(
@@ -20,11 +20,11 @@ public sealed record FileCaptureMessage(
 /// <summary>A stored file with its size and hash.</summary>
 public sealed record CapturedAttachment(string StoredFileName, int Length, string Hash);
 
-/// <summary>The saved portal login (§8.6).</summary>
+/// <summary>The saved portal login.</summary>
 public sealed record SavedLogin(string Email, string Password);
 
 /// <summary>
-/// The companion's saved login (§8.6), one file containing Email+Password as a JSON
+/// The companion's saved login, one file containing Email+Password as a JSON
 /// object, protected with DPAPI for the current user. The file's <i>presence</i> is the
 /// feature's on/off state.
 /// </summary>

@@ -55,7 +55,7 @@ public static class SettingsMenuModel
         Flatten().Where(n => n.Kind != SettingsNodeKind.Group);
 
     /// <summary>
-    /// Settings moved out of the tray menu into the settings window (§5.2, §8 step 7). Listed
+    /// Settings moved out of the tray menu into the settings window. Listed
     /// apart from <see cref="Root"/>, so the old menu and the new surface can both be checked.
     /// </summary>
     public static IReadOnlyList<RelocatedSetting> Relocated { get; } =
