@@ -162,7 +162,7 @@ public sealed class ReLoginBudget
     /// </summary>
     private readonly System.Collections.Generic.Queue<System.DateTime> uses = new();
 
-    public ReLoginBudget(int limit = 5)
+    public ReLoginBudget(int limit = MonitorPolicy.MaxReLoginsPerHour)
     {
         this.limit = limit;
     }

@@ -23,9 +23,9 @@ public sealed class MonitorRun
     /// <summary>Test hook: skip the next scheduled delay (runs confirm back-to-back).</summary>
     public bool SkipNextDelay { get; set; }
     /// <summary>
-    /// Built with 5; what the budget counts is defined by ReLoginBudget.
+    /// Built with MonitorPolicy.MaxReLoginsPerHour; what the budget counts is defined by ReLoginBudget.
     /// </summary>
-    public ReLoginBudget Budget { get; } = new(5);
+    public ReLoginBudget Budget { get; } = new(MonitorPolicy.MaxReLoginsPerHour);
     /// <summary>
     /// Owned by the run; cancelling it signals the run to end.
     /// </summary>

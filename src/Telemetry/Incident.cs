@@ -9,7 +9,7 @@ namespace NorriTo.Telemetry
         /// The JSON names below are the wire format. Renaming a property keeps its key, but
         /// changing a key changes the body.
         /// </summary>
-        [JsonPropertyName("v")] public int V { get; set; } = 1;
+        [JsonPropertyName("v")] public int V { get; set; } = IncidentFormat.SchemaVersion;
         [JsonPropertyName("cls")] public string Cls { get; set; } = "";
         [JsonPropertyName("t")] public DateTime T { get; set; }
         /// <summary>

@@ -37,9 +37,9 @@ public static class ReportEnvelopeFactory
         return new ReportEnvelope(
             clientId,
             draft.Category,
-            Line(draft.What, 4000),
-            Line(draft.Expected, 2000),
-            Line(draft.When, 200),
+            Line(draft.What, ReportPackageBuilder.MaxWhat),
+            Line(draft.Expected, ReportPackageBuilder.MaxExpected),
+            Line(draft.When, ReportPackageBuilder.MaxWhen),
             NormalizeApp(inputs.AppVersion),
             NormalizeOs(inputs.Os),
             inputs.Language,
@@ -49,7 +49,7 @@ public static class ReportEnvelopeFactory
                 (device.Length > 32 ? device[..32] : device).ToLowerInvariant(),
             package.Zip,
             package.Sha256,
-            draft.Category == "refund" ? draft.Refund : null);
+            draft.Category == ReportCategories.Refund ? draft.Refund : null);
     }
 
     public static string NormalizeOs(string? os)

@@ -112,8 +112,8 @@ public sealed class ReportSanitizer
 
         // Header lines go first so that the whole value is cleared. Secret, which also knows
         // "cookie", would only stop at the first separator.
-        text = Apply(text, HeaderLine, m => $"{m.Groups[1].Value} [removido]");
-        text = Apply(text, Bearer, m => $"{m.Groups[1].Value} [removido]");
+        text = Apply(text, HeaderLine, m => $"{m.Groups[1].Value} {Redacted}");
+        text = Apply(text, Bearer, m => $"{m.Groups[1].Value} {Redacted}");
         // The key and its separator are kept, so the output still shows which field was present.
         text = Apply(text, Secret, m => $"{m.Groups["key"].Value}{Redacted}");
         // Runs before Email and the token rules so that query values are removed whole rather than

@@ -193,7 +193,7 @@ public sealed class ReportUploader
             j.WriteString("zip", Convert.ToBase64String(e.Zip));
             // An ordinal, case-sensitive match: "Refund" sends no refund object even when Refund
             // is set.
-            if (e.Category == "refund" && e.Refund is { } refund)
+            if (e.Category == ReportCategories.Refund && e.Refund is { } refund)
                 WriteRefund(j, refund);
             j.WriteEndObject();
         }
