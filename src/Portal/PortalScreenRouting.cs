@@ -123,9 +123,9 @@ public static class ScreenRouting
     public static ScreenDecision Login(
         LoginInfo? state, bool isIamLoginRoute, bool hasCredentials, bool loginFilledByAssistant)
     {
-        var base_ = new (ActionButton, bool)[] { (ActionButton.AutoLogin, false), (ActionButton.ContinueLogin, false) };
+        var loginButtonsHidden = new (ActionButton, bool)[] { (ActionButton.AutoLogin, false), (ActionButton.ContinueLogin, false) };
         if (state is null)
-            return new ScreenDecision(PortalScreen.LoginUnread, base_,
+            return new ScreenDecision(PortalScreen.LoginUnread, loginButtonsHidden,
                 isIamLoginRoute ? (hasCredentials ? "status.loginDetected" : "status.enterLogin") : null);
 
         // Auto-login is offered before the assistant fills the form and continue-login after, so
@@ -137,11 +137,11 @@ public static class ScreenRouting
                 hasCredentials ? "status.loginDetected" : "status.enterLogin");
 
         if (state.Authenticated)
-            return new ScreenDecision(PortalScreen.Authenticated, base_);
+            return new ScreenDecision(PortalScreen.Authenticated, loginButtonsHidden);
 
         // Leaving the login screens clears the assistant-filled flag, so the next login visit
         // offers auto-login again.
-        return new ScreenDecision(PortalScreen.Other, base_, ResetLoginFilledByAssistant: true);
+        return new ScreenDecision(PortalScreen.Other, loginButtonsHidden, ResetLoginFilledByAssistant: true);
     }
 
     /// <summary>

@@ -152,7 +152,7 @@ public sealed class FormProfileService
             foreach (var c in existing.Fields) campos[c.Key] = c;
         foreach (var incoming in incomingFields)
             // An unchosen list (empty or "0" value, no selected text) cannot overwrite a choice already saved.
-            if (!IsUnchosenList(incoming) || !campos.TryGetValue(incoming.Key, out var existing_field) || IsUnchosenList(existing_field))
+            if (!IsUnchosenList(incoming) || !campos.TryGetValue(incoming.Key, out var existingField) || IsUnchosenList(existingField))
                 campos[incoming.Key] = incoming;
         // LastSaved is always now, while FirstSavedUtc and both names carry over from the base.
         return new FormProfile(serviceId, consulateId, DateTime.UtcNow, campos.Values.ToList(), existing?.FirstSavedUtc,
@@ -269,7 +269,7 @@ public sealed class FormProfileService
             var historyDir = Path.Combine(dir, "history");
             Directory.CreateDirectory(historyDir);
             var fields = root.GetProperty("fields");
-            var json2 = JsonSerializer.Serialize(new
+            var snapshotJson = JsonSerializer.Serialize(new
             {
                 serviceId,
                 consulateId = root.TryGetProperty("consulateId", out var consulateElement) ? consulateElement.GetString() : null,
@@ -284,12 +284,12 @@ public sealed class FormProfileService
             // Second-resolution stamp plus hash prefix, e.g. 20240101-120000-ab12cd34; two
             // different snapshots in the same second still get distinct names.
             var stamp = $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{hash[..8]}";
-            AtomicFile.WriteAllText(Path.Combine(historyDir, stamp + ".json"), json2);
+            AtomicFile.WriteAllText(Path.Combine(historyDir, stamp + ".json"), snapshotJson);
             if (!string.IsNullOrEmpty(html)) AtomicFile.WriteAllText(Path.Combine(historyDir, stamp + ".html"), html);
             if (!string.IsNullOrEmpty(html)) AtomicFile.WriteAllText(Path.Combine(dir, "latest.html"), html);
             // latest.json is written last, so a failure partway leaves the old hash and the
             // snapshot is retried next time.
-            AtomicFile.WriteAllText(latestPath, json2);
+            AtomicFile.WriteAllText(latestPath, snapshotJson);
             log($"Snapshot do formulário salvo: serviço={serviceId}; campos={fields.GetArrayLength()}; hash={hash[..12]}");
         }
     }

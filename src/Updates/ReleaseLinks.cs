@@ -25,8 +25,8 @@ public static class ReleaseLinks
     /// <summary>The release-notes list, in the reader's language.</summary>
     public static string ListUrl(string? language)
     {
-        var (chrome, segment) = For(language);
-        return $"{SiteBase}{chrome}/{segment}/";
+        var (basePath, segment) = For(language);
+        return $"{SiteBase}{basePath}/{segment}/";
     }
 
     /// <summary>
