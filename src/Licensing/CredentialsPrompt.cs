@@ -46,7 +46,7 @@ public static class CredentialsPrompt
         {
             // If the user already declined the Replace question for this email, don't ask again.
             var declinedSame = !string.IsNullOrEmpty(declinedEmailHash)
-                && string.Equals(declinedEmailHash, PrenotamiEmailHasher.Hash(typedEmail!), StringComparison.Ordinal);
+                && string.Equals(declinedEmailHash, PrenotamiEmailHasher.Hash(typedEmail), StringComparison.Ordinal);
             return declinedSame ? CredentialsPromptCase.None : CredentialsPromptCase.ReplaceAccount;
         }
 

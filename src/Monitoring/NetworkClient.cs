@@ -297,7 +297,7 @@ public sealed class NetworkClient : IAsyncDisposable
                 connection.Token).ConfigureAwait(false);
 
             // Drena a fila em ordem; com o canal completo, fecha a saída com "bye".
-            _ = sender = Task.Run(async () =>
+            sender = Task.Run(async () =>
             {
                 try
                 {
@@ -318,7 +318,7 @@ public sealed class NetworkClient : IAsyncDisposable
                 }
             }, CancellationToken.None);
 
-            _ = pinger = Task.Run(async () =>
+            pinger = Task.Run(async () =>
             {
                 try
                 {
@@ -358,7 +358,7 @@ public sealed class NetworkClient : IAsyncDisposable
                 }, CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
 
             // Vigia: depois do welcome, sem nada recebido além de PongTimeout, derruba a conexão.
-            _ = watchdog = Task.Run(async () =>
+            watchdog = Task.Run(async () =>
             {
                 try
                 {

@@ -173,14 +173,14 @@ public sealed class FormProfileService
         var hash = Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
         var extension = SanitizeAttachmentExtension(message.FileName);
         var storedName = hash + extension;
-        var directory = AttachmentsDirectory(message.ServiceId!);
+        var directory = AttachmentsDirectory(message.ServiceId);
         Directory.CreateDirectory(directory);
         var path = Path.Combine(directory, storedName);
         if (!File.Exists(path)) AtomicFile.WriteAllBytes(path, data);
-        var stored = new FormFieldValue(message.Key!, message.Name, "file", "attachment:" + storedName, message.FileName, null);
+        var stored = new FormFieldValue(message.Key, message.Name, "file", "attachment:" + storedName, message.FileName, null);
         // The field value points at the stored file name, never at the uploaded one; the original
         // file name goes in the selected-text slot.
-        MergeCapture(message.ServiceId!, message.ConsulateId, [stored]);
+        MergeCapture(message.ServiceId, message.ConsulateId, [stored]);
         return new CapturedAttachment(storedName, data.Length, hash);
     }
 

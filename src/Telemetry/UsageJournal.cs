@@ -56,7 +56,7 @@ public sealed class UsageJournal
             {
                 T = at.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
                 K = kind.ToString().ToLowerInvariant(),
-                R = kind == UsageKind.Booking && !string.IsNullOrEmpty(reservationId) ? BookingRef(reservationId!) : null,
+                R = kind == UsageKind.Booking && !string.IsNullOrEmpty(reservationId) ? BookingRef(reservationId) : null,
             };
             // The file month follows the event time, not the clock, so a late write lands in the
             // month it belongs to.
