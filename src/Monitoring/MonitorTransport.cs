@@ -40,8 +40,8 @@ public sealed record NetworkClientOptions(
     public int PollAfterFailures { get; init; } = 3;
     public TimeSpan WebSocketRetryInterval { get; init; } = TimeSpan.FromMinutes(5);
     /// <summary>
-    /// Takes an int and a double (likely the attempt and a random draw from Random) and returns the
-    /// delay before reconnecting.
+    /// Takes the failure streak and a random draw from Random and returns the delay before
+    /// reconnecting.
     /// </summary>
     public Func<int, double, TimeSpan> Backoff { get; init; } = NetworkProtocol.Backoff;
     /// <summary>
